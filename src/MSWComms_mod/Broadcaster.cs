@@ -69,7 +69,7 @@ namespace MSWComms
             threadStateSignal.Set();
         }
 
-        void stopSending()
+        public void stopSending()
         {
             threadStateSignal.WaitOne();
             threadStateSignal.Reset();

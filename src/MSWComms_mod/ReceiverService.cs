@@ -134,7 +134,7 @@ namespace MSWComms
             while (status == statusi.running)
             {
                 IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 0);
-                if (receivingClient.Available > 0)
+                if (receivingClient.Client.Poll(0, SelectMode.SelectRead))
                 {
                     data = receivingClient.Receive(ref remoteEP);
                     if (data.Length != 0)
@@ -190,17 +190,19 @@ namespace MSWComms
                                 radniStrim.SignalBuffer[0] = b;
                                 radniStrim.sigCTR = 1;
                                 radniStrim.State++;
+                                radniStrimovi.Add(key, radniStrim);
                             }
                         }
                         break;
                     case 1:
                         if (b != UDPSignali.bDATASTART[radniStrim.sigCTR] || radniStrim.sigCTR > UDPSignali.SSigL)
                         {
+                            unregStream(radniStrim);
                             goToNextData = true;
                         }
                         else
                         {
-                            if (radniStrim.sigCTR == UDPSignali.SSigL)
+                            if (radniStrim.sigCTR == UDPSignali.SSigL - 1)
                             {
                                 radniStrim.SignalBuffer[radniStrim.sigCTR++] = b;
                                 radniStrim.State++;
@@ -226,10 +228,10 @@ namespace MSWComms
                         }
                         break;
                     case 3:
-                        if (b == UDPSignali.bDATAEND[radniStrim.sigCTR - 1])
+                        if (b == UDPSignali.bDATAEND[radniStrim.sigCTR])
                         {
                             radniStrim.SignalBuffer[radniStrim.sigCTR++] = b;
-                            if (radniStrim.sigCTR == UDPSignali.ESigL)
+                            if (radniStrim.sigCTR == UDPSignali.ESigL - 1)
                             {
                                 radniStrim.State++;
                             }
@@ -238,7 +240,6 @@ namespace MSWComms
                                 unregStream(radniStrim);
                                 goToNextData = true;
                             }
-                            radniStrim.sigCTR++;
                         }
                         else
                         {
@@ -247,6 +248,7 @@ namespace MSWComms
                                 radniStrim.WriteByte(radniStrim.SignalBuffer[j]);
                             }
                             radniStrim.State--;
+                            i--;
                         }
                         break;
                     case 4:
