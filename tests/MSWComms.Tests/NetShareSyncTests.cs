@@ -20,7 +20,7 @@ namespace MSWComms.Tests
 
         public NetShareSyncTests()
         {
-            koren = Path.Combine(Path.GetTempPath(), ime);
+            koren = Path.Combine("/tmp", ime);
             izvor = Path.Combine(koren, "src");
             skladiste = Path.Combine(koren, "share");
             Directory.CreateDirectory(Path.Combine(izvor, "sub"));
