@@ -39,7 +39,10 @@ namespace MSWComms
         }
         public void broadcastDatagram(MessageMemoryStream strim)
         {
-            outboxQueue.Enqueue(strim);
+            lock (outboxQueue)
+            {
+                outboxQueue.Enqueue(strim);
+            }
             startSending();
         }
 
@@ -95,7 +98,11 @@ namespace MSWComms
             {
                 if (outboxQueue.Count > 0)
                 {
-                    strim = outboxQueue.Dequeue();
+                    lock (outboxQueue)
+                    {
+                        strim = outboxQueue.Dequeue();
+                    }
+                    long pocetak = strim.Position;
                     try
                     {
                         do
@@ -112,7 +119,11 @@ namespace MSWComms
                     }
                     catch (SocketException exSocket)
                     {
-                        outboxQueue.Enqueue(strim);
+                        strim.Position = pocetak;
+                        lock (outboxQueue)
+                        {
+                            outboxQueue.Enqueue(strim);
+                        }
                         faults.Add(new Exception("Problem prilikom slanja datagrama!", exSocket));
                         if (faults.Count > maxFaults)
                         {
@@ -121,7 +132,10 @@ namespace MSWComms
                     }
                     catch (ArgumentOutOfRangeException exSeek)
                     {
-                        outboxQueue.Enqueue(strim);
+                        lock (outboxQueue)
+                        {
+                            outboxQueue.Enqueue(strim);
+                        }
                         faults.Add(new ArgumentOutOfRangeException("Neuspeo stream seek!", exSeek));
                         if (faults.Count > maxFaults)
                         {
@@ -140,6 +154,7 @@ namespace MSWComms
                     }
                 }
             }
+            sendingClient.Close();
             status = statusi.stopped;
             radniThread = null;
         }

@@ -128,28 +128,30 @@ namespace MSWComms
 
         private void serverLoop()
         {
-            UdpClient receivingClient = new UdpClient(port, System.Net.Sockets.AddressFamily.InterNetwork);
-            Byte[] data;
-            AutoResetEvent evento = new AutoResetEvent(false);
-            while (status == statusi.running)
+            using (UdpClient receivingClient = new UdpClient(port, System.Net.Sockets.AddressFamily.InterNetwork))
             {
-                IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 0);
-                if (receivingClient.Client.Poll(0, SelectMode.SelectRead))
+                Byte[] data;
+                AutoResetEvent evento = new AutoResetEvent(false);
+                while (status == statusi.running)
                 {
-                    data = receivingClient.Receive(ref remoteEP);
-                    if (data.Length != 0)
+                    IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 0);
+                    if (receivingClient.Client.Poll(0, SelectMode.SelectRead))
                     {
-                        processBytes(remoteEP, data);
+                        data = receivingClient.Receive(ref remoteEP);
+                        if (data.Length != 0)
+                        {
+                            processBytes(remoteEP, data);
+                        }
                     }
-                }
-                else
-                {
-                    try
+                    else
                     {
-                        evento.WaitOne(DataWaitTimeout);
-                    }
-                    catch (AbandonedMutexException)
-                    {
+                        try
+                        {
+                            evento.WaitOne(DataWaitTimeout);
+                        }
+                        catch (AbandonedMutexException)
+                        {
+                        }
                     }
                 }
             }

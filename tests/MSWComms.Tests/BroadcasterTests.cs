@@ -33,6 +33,9 @@ namespace MSWComms.Tests
                 broadcaster.broadcastDatagram(poruka("posle"));
                 Assert.Equal(new[] { "prva", dugacka, "posle" }, prijemnik.cekaj(3));
                 Assert.Equal("127.0.0.1", prijemnik.poruke[2].IPAdresa);
+                broadcaster.stopSending();
+                prijemnik.stopListening();
+                Prijemnik.proveriDaJePortSlobodan();
             }
             finally
             {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -29,6 +30,16 @@ namespace MSWComms.Tests
             lock (poruke)
             {
                 return poruke.ConvertAll(p => Encoding.UTF8.GetString(p.ToArray()));
+            }
+        }
+
+        // Binds the port without SO_REUSEADDR (which Mono sets on every UDP socket): throws while any socket still holds it.
+        public static void proveriDaJePortSlobodan()
+        {
+            using (Socket soket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                soket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                soket.Bind(new IPEndPoint(IPAddress.Any, preferences.Port));
             }
         }
 

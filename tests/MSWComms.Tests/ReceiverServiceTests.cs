@@ -48,6 +48,7 @@ namespace MSWComms.Tests
             Prijemnik prijemnik = new Prijemnik();
             prijemnik.pokreni();
             prijemnik.stopListening();
+            Prijemnik.proveriDaJePortSlobodan();
             prijemnik.pokreni();
             try
             {
