@@ -173,22 +173,19 @@ namespace MSWComms
             DirectoryInfo didest;
             if (netIdentityToken != IntPtr.Zero)
             {
-                if (netIdentityToken != IntPtr.Zero)
+                using (WindowsIdentity remoteLogIdentity = new WindowsIdentity(netIdentityToken))
                 {
-                    using (WindowsIdentity remoteLogIdentity = new WindowsIdentity(netIdentityToken))
+                    using (WindowsImpersonationContext remoteLogContext = remoteLogIdentity.Impersonate())
                     {
-                        using (WindowsImpersonationContext remoteLogContext = remoteLogIdentity.Impersonate())
+                        disrc = new DirectoryInfo(_srcpath);
+                        didest = new DirectoryInfo("\\\\" + _dsthost + _dstpath);
+                        if (didest.Exists && disrc.Exists)
                         {
-                            disrc = new DirectoryInfo(_srcpath);
-                            didest = new DirectoryInfo("\\\\" + _dsthost + _dstpath);
-                            if (didest.Exists && disrc.Exists)
-                            {
-                                rezint = recursiveCount(disrc);
-                            }
-                            else
-                            {
-                                throw new Exception("Ne postoji ciljni ili izvorni folder.");
-                            }
+                            rezint = recursiveCount(disrc);
+                        }
+                        else
+                        {
+                            throw new Exception("Ne postoji ciljni ili izvorni folder.");
                         }
                     }
                 }
@@ -215,28 +212,25 @@ namespace MSWComms
             {
                 if (netIdentityToken != IntPtr.Zero)
                 {
-                    if (netIdentityToken != IntPtr.Zero)
+                    using (WindowsIdentity remoteLogIdentity = new WindowsIdentity(netIdentityToken))
                     {
-                        using (WindowsIdentity remoteLogIdentity = new WindowsIdentity(netIdentityToken))
+                        using (WindowsImpersonationContext remoteLogContext = remoteLogIdentity.Impersonate())
                         {
-                            using (WindowsImpersonationContext remoteLogContext = remoteLogIdentity.Impersonate())
+                            disrc = new DirectoryInfo(_srcpath);
+                            didest = new DirectoryInfo("\\\\" + _dsthost + _dstpath);
+                            if (didest.Exists && disrc.Exists)
                             {
-                                disrc = new DirectoryInfo(_srcpath);
-                                didest = new DirectoryInfo("\\\\" + _dsthost + _dstpath);
-                                if (didest.Exists && disrc.Exists)
-                                {
-                                    count = recursiveCount(disrc);
-                                    total = total + count;
-                                    OnProgress(0, count, String.Format("Start sinhronizacije: ' {0} ' sa ' {1} ' ...", disrc.FullName, didest.FullName));
-                                    recursiveSync(disrc, didest, "");
-                                    OnProgress(current, count, String.Format("Sinhronizacija ' {0} ' sa ' {1} ' uspešna.", disrc.FullName, didest.FullName));
-                                    total = total - count;
-                                    current = current - count;
-                                }
-                                else
-                                {
-                                    throw new Exception("Ne postoji ciljni ili izvorni folder.");
-                                }
+                                count = recursiveCount(disrc);
+                                total = total + count;
+                                OnProgress(0, count, String.Format("Start sinhronizacije: ' {0} ' sa ' {1} ' ...", disrc.FullName, didest.FullName));
+                                recursiveSync(disrc, didest, "");
+                                OnProgress(current, count, String.Format("Sinhronizacija ' {0} ' sa ' {1} ' uspešna.", disrc.FullName, didest.FullName));
+                                total = total - count;
+                                current = current - count;
+                            }
+                            else
+                            {
+                                throw new Exception("Ne postoji ciljni ili izvorni folder.");
                             }
                         }
                     }
