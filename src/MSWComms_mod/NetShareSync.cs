@@ -87,8 +87,6 @@ namespace MSWComms
                 try
                 {
                     udel.EndInvoke(result);
-                    udel = null;
-                    result = null;
                 }
                 catch (FileTransferException exFT)
                 {
@@ -195,12 +193,12 @@ namespace MSWComms
 
         private int recursiveCount(DirectoryInfo directory)
         {
-            int terminalCall = 0;
+            int subdirectoryFiles = 0;
             foreach (DirectoryInfo subdirectory in directory.GetDirectories())
             {
-                terminalCall += recursiveCount(subdirectory);
+                subdirectoryFiles += recursiveCount(subdirectory);
             }
-            return directory.GetFiles().Length + terminalCall;
+            return directory.GetFiles().Length + subdirectoryFiles;
         }
 
         public void SyncFolders()
@@ -247,7 +245,7 @@ namespace MSWComms
             String destsubpath;
             foreach (DirectoryInfo subdirectory in disrc.GetDirectories())
             {
-                recursiveSync(subdirectory, didest, "" + subpath + "\\" + subdirectory.Name);
+                recursiveSync(subdirectory, didest, subpath + "\\" + subdirectory.Name);
             }
             destsubpath = didest.FullName + "\\" + subpath;
             if (!Directory.Exists(destsubpath))
@@ -267,7 +265,7 @@ namespace MSWComms
                     OnProgress(current, total, destf + " - kopiram preko starog...");
                     source.CopyTo(destf.FullName, true);
                 }
-                current = ++current;
+                current++;
                 OnProgress(current, total, destf + " - sinhronizovan.");
             }
         }
