@@ -27,7 +27,7 @@ namespace MSWComms
         statusi status = statusi.undefined;
         ManualResetEvent threadStateSignal;
         Thread radniThread;
-        protected Queue<MSWComms.Poruke.MessageMemoryStream> outboxQueue;
+        protected Queue<MessageMemoryStream> outboxQueue;
         List<Exception> faults;
 
         public Broadcaster()
@@ -89,11 +89,11 @@ namespace MSWComms
         {
             AutoResetEvent evento = new AutoResetEvent(false);
             MessageMemoryStream strim;
-            UdpClient sendingClient = new UdpClient(port, System.Net.Sockets.AddressFamily.InterNetwork);
+            UdpClient sendingClient = new UdpClient(port, AddressFamily.InterNetwork);
             byte[] buffer = new byte[staticMTU];
             int bufferLength = buffer.Length,
                 bytesRead = 0,
-                bytesReqested = 0;
+                bytesSent = 0;
             while (status == statusi.running)
             {
                 if (outboxQueue.Count > 0)
@@ -108,10 +108,10 @@ namespace MSWComms
                         do
                         {
                             bytesRead = strim.Read(buffer, 0, bufferLength);
-                            bytesReqested = sendingClient.Send(buffer, bytesRead, IPAddress.Broadcast.ToString(), port);
-                            if (bytesReqested < bytesRead)
+                            bytesSent = sendingClient.Send(buffer, bytesRead, IPAddress.Broadcast.ToString(), port);
+                            if (bytesSent < bytesRead)
                             {
-                                strim.Seek(bytesRead - bytesReqested, SeekOrigin.Current);
+                                strim.Seek(bytesRead - bytesSent, SeekOrigin.Current);
                                 faults.Add(new Exception("Packet length mismatch!"));
                             }
                         }

@@ -128,7 +128,7 @@ namespace MSWComms
 
         private void serverLoop()
         {
-            using (UdpClient receivingClient = new UdpClient(port, System.Net.Sockets.AddressFamily.InterNetwork))
+            using (UdpClient receivingClient = new UdpClient(port, AddressFamily.InterNetwork))
             {
                 Byte[] data;
                 AutoResetEvent evento = new AutoResetEvent(false);
